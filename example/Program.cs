@@ -9,5 +9,5 @@ Chainloader.Start(AppContext.BaseDirectory);
 Game.Start();
 Player player = Game.SpawnLocalPlayer("Velsatix", Vector3.zero);
 EngineLoop.Run(5f);
-UnityEngine.Object.Destroy(Chainloader.ManagerObject);
+UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
 Console.WriteLine($"Quit after {Time.time:0.0} s of game time; {player.GetPlayerName()} left the world.");

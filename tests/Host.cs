@@ -25,7 +25,8 @@ namespace CyvaVia.Tests
         public readonly List<string> Log = new List<string>();
         public Player Player;
 
-        static Host()
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ResolvePluginFromItsFolder()
         {
             // The plugin is not among the test's own assemblies; it is the copy BepInEx loads.
             AssemblyLoadContext.Default.Resolving += (context, name) => name.Name == "CyvaVia"
@@ -52,7 +53,7 @@ namespace CyvaVia.Tests
 
         public void Dispose()
         {
-            Object.Destroy(Chainloader.ManagerObject);
+            Object.DestroyImmediate(Chainloader.ManagerObject);
             ManualLogSource.Logged -= Capture;
         }
 

@@ -50,8 +50,15 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, parent, worldPositionStays, null);
         }
 
-        /// <summary>Destroys at once; OnDestroy runs on every awoken behaviour below a GameObject.</summary>
+        /// <summary>As in Unity, the object goes at the end of the current frame.</summary>
         public static void Destroy(Object target)
+        {
+            if (target != null && !EngineLoop.pendingDestroy.Contains(target))
+                EngineLoop.pendingDestroy.Add(target);
+        }
+
+        /// <summary>Destroys at once; OnDestroy runs on every awoken behaviour below a GameObject.</summary>
+        public static void DestroyImmediate(Object target)
         {
             if (target == null)
                 return;
@@ -68,8 +75,6 @@ namespace UnityEngine
             }
             target.destroyed = true;
         }
-
-        public static void DestroyImmediate(Object target) => Destroy(target);
 
         internal void MarkDestroyed() => destroyed = true;
     }
@@ -277,6 +282,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> gameObjects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Object> pendingDestroy = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Step(float deltaTime)
@@ -292,6 +298,9 @@ namespace UnityEngine
                         Send(behaviour, message);
                 }
             }
+            foreach (Object target in pendingDestroy.ToArray())
+                Object.DestroyImmediate(target);
+            pendingDestroy.Clear();
         }
 
         /// <summary>Runs frames of deltaTime until the given game time has passed.</summary>
@@ -307,8 +316,9 @@ namespace UnityEngine
             foreach (GameObject gameObject in gameObjects.ToArray())
             {
                 if (gameObject != null && gameObject.transform.parent == null)
-                    Object.Destroy(gameObject);
+                    Object.DestroyImmediate(gameObject);
             }
+            pendingDestroy.Clear();
             gameObjects.Clear();
             behaviours.Clear();
             Time.time = Time.unscaledTime = Time.deltaTime = 0f;

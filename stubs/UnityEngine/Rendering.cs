@@ -246,9 +246,9 @@ namespace UnityEngine
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects)
-                Destroy(root);
+                DestroyImmediate(root);
             prefabs.Clear();
-            Destroy(this);
+            DestroyImmediate(this);
         }
     }
 }

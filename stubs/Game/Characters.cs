@@ -9,7 +9,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, Undead, PlayerSpawned }
 
     private static readonly List<Character> characters = new List<Character>();
     public string m_name = "";
@@ -338,7 +338,7 @@ public class Skills
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     /// <summary>The message now in the centre of the screen.</summary>
     public string m_centerMessage = "";

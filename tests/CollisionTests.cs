@@ -12,8 +12,7 @@ namespace CyvaVia.Tests
         private static ConfigEntry<bool> Setting(string field) =>
             (ConfigEntry<bool>)typeof(Plugin).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
-        private static Character Spawn(string prefab) =>
-            Object.Instantiate(Host.Prefab(prefab), new Vector3(2f, 0f, 2f), Quaternion.identity).GetComponent<Character>();
+        private static Character Spawn(string prefab) => Host.Spawn(prefab, new Vector3(2f, 0f, 2f));
 
         private static bool PassesThrough(Component creature, Component other) =>
             Physics.GetIgnoreCollision(creature.GetComponent<Collider>(), other.GetComponent<Collider>());

@@ -8,7 +8,7 @@ namespace CyvaVia.Tests
 {
     public class CompanionTests
     {
-        private static Character Wild(string prefab) => Object.Instantiate(Host.Prefab(prefab), new Vector3(5f, 0f, 5f), Quaternion.identity).GetComponent<Character>();
+        private static Character Wild(string prefab) => Host.Spawn(prefab, new Vector3(5f, 0f, 5f));
 
         private static HitData Hit(Character attacker, float blunt, float pierce = 0f)
         {

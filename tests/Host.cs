@@ -75,6 +75,10 @@ namespace CyvaVia.Tests
 
         public static GameObject Prefab(string name) => Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
 
+        /// <summary>Brings a creature of a prefab into the world, as the game spawns one.</summary>
+        public static Character Spawn(string prefab, Vector3 position) =>
+            Object.Instantiate(Prefab(prefab), position, Quaternion.identity).GetComponent<Character>();
+
         public ItemDrop.ItemData Equip(string staff, int quality = 1)
         {
             ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(staff).GetComponent<ItemDrop>().m_itemData.Clone();

@@ -17,7 +17,7 @@ namespace CyvaVia.Tests
             List<Character> companions = host.Cast().Concat(host.Cast()).ToList();
             host.Equip("JC_StaffSpiritWolf");
             companions.AddRange(host.Cast());
-            Character skeleton = Object.Instantiate(Host.Prefab("Skeleton_Friendly"), new Vector3(3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            Character skeleton = Host.Spawn("Skeleton_Friendly", new Vector3(3f, 0f, 0f));
             skeleton.GetComponent<Tameable>().Command(host.Player, false);
             companions.Add(skeleton);
             return companions.Select(Host.ZdoOf).ToList();

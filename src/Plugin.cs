@@ -3094,6 +3094,28 @@ namespace CyvaVia
 			}
 		}
 
+		[HarmonyPatch(typeof(Character), "Awake")]
+		private static class CompanionNatureMagicSlashReloadPatch
+		{
+			private static void Postfix(Character __instance)
+			{
+				// A spirit loaded again from its ZDO, after a portal trip or a walk away, is built
+				// from its prefab, whose attack items carry the vanilla slash. The slash stored when
+				// it was commanded goes into copies of its own, on every peer.
+				ZNetView view = __instance != null ? __instance.GetComponent<ZNetView>() : null;
+				float slash = view != null && view.IsValid() ? view.GetZDO().GetFloat("JC_NatureMagicSlashDamage", 0f) : 0f;
+				if (slash <= 0f || !(__instance is Humanoid humanoid) || humanoid.m_defaultItems == null)
+					return;
+				GiveOwnAttackItems(humanoid);
+				foreach (GameObject defaultItem in humanoid.m_defaultItems)
+				{
+					ItemDrop itemDrop = defaultItem != null ? defaultItem.GetComponent<ItemDrop>() : null;
+					if (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null && itemDrop.m_itemData.m_shared.m_damages.m_slash != 0f)
+						itemDrop.m_itemData.m_shared.m_damages.m_slash = slash;
+				}
+			}
+		}
+
         private static bool IsBoarStaff(ItemDrop.ItemData item)
 		{
 			return item != null &&
@@ -3303,14 +3325,17 @@ namespace CyvaVia
             Humanoid humanoid = tameable.GetComponent<Humanoid>();
             int updatedItems = 0;
             // Stored before the applied flag is set, so the damage prefix finds it on every later
-            // hit by this bear.
+            // hit by this bear, and a Boar or Wolf loaded again from its ZDO gets its slash back.
             if (isGreatBear)
                 zdo.Set("JC_GreatBearNatureDamageMultiplier", natureMagicMultiplier);
+            else
+                zdo.Set("JC_NatureMagicSlashDamage", baseSlashDamage);
 
             // The Great Bear's attack items are left as they are here. Its damage is scaled per
             // hit in the Character.Damage prefix, using the multiplier stored in its ZDO.
             if (!isGreatBear && humanoid != null && humanoid.m_defaultItems != null)
             {
+                GiveOwnAttackItems(humanoid);
                 foreach (GameObject defaultItem in humanoid.m_defaultItems)
                 {
                     if (defaultItem == null)
@@ -3353,8 +3378,8 @@ namespace CyvaVia
 
                     if (changed)
                     {
-                        // Write-back of the modified damage object into the shared item data. It
-                        // runs only when at least one field changed.
+                        // Write-back of the modified damage object into this spirit's own copy of
+                        // the item data. It runs only when at least one field changed.
                         FieldInfo damageField = FindField(itemDrop.m_itemData.m_shared.GetType(), "m_damages");
                         if (damageField != null)
                         {
@@ -3375,6 +3400,21 @@ namespace CyvaVia
             else
                 Log?.LogInfo((isWolfSpirit ? "Spirit of the Wolf" : "Spirit of the Boar") + " Nature Magic stats applied at skill " + skillLevel.ToString("0.##") + ": " +
                     health.ToString("0.##") + " health, " + baseSlashDamage.ToString("0.##") + " base Slash damage across " + updatedItems + " attack profile(s).");
+        }
+
+        /// <summary>
+        /// Gives a Boar or Wolf spirit its own copies of its attack items, kept inactive under it so
+        /// they never enter the world and leave with it. The item prefabs are shared with vanilla
+        /// summons and every other spirit, so only such copies may carry one spirit's slash.
+        /// </summary>
+        private static void GiveOwnAttackItems(Humanoid humanoid)
+        {
+            GameObject ownAttackItems = new GameObject("JC_NatureMagicAttackItems");
+            ownAttackItems.SetActive(false);
+            ownAttackItems.transform.SetParent(humanoid.transform, false);
+            for (int index = 0; index < humanoid.m_defaultItems.Length; index++)
+                if (humanoid.m_defaultItems[index] != null)
+                    humanoid.m_defaultItems[index] = Object.Instantiate(humanoid.m_defaultItems[index], ownAttackItems.transform);
         }
 
         private static FieldInfo FindField(Type type, string fieldName)

@@ -57,6 +57,11 @@ namespace CyvaVia.Tests
                 Character bear = host.Cast().Single();
                 Assert.Equal(2250f, bear.GetMaxHealth());
                 Assert.Equal(1.5f, Host.ZdoOf(bear).GetFloat("JC_GreatBearNatureDamageMultiplier"));
+
+                // Each spirit keeps its own slash; vanilla summons keep theirs.
+                host.SetNatureMagic(0f);
+                host.Equip("JC_StaffSpiritWolf", 2);
+                Assert.Equal((70f, 105f, 45f), (Slash(host.Cast().Single()), Slash(wolf), Slash(Wild("Wolf_spiritcaller"))));
             }
         }
 

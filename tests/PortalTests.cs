@@ -37,6 +37,9 @@ namespace CyvaVia.Tests
                 Assert.Equal(Far, host.Player.transform.position);
                 Assert.All(companions, zdo => Assert.True(Beside(host.Player, zdo)));
                 Assert.True(host.Logged("relocated 4 existing companion(s) beside Velsatix; missing/dead during travel=0"));
+                // The wolf is loaded again there and keeps the slash it was commanded with.
+                Humanoid wolf = ZNetScene.instance.FindInstance(companions[2].m_uid).GetComponent<Humanoid>();
+                Assert.Equal(140f, wolf.m_defaultItems[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_slash);
             }
         }
 

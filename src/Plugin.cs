@@ -69,7 +69,7 @@ namespace CyvaVia
         private static ConfigEntry<float> boarStaminaCost;
         private static ConfigEntry<float> wolfStaminaCost;
         private static ConfigEntry<bool> bearDamageDiagnostics;
-        private static ConfigEntry<bool> cyvaViapiritsPassable;
+        private static ConfigEntry<bool> cyvaViaSpiritsPassable;
         private static ConfigEntry<bool> vanillaSkelletsPassable;
         private static ConfigEntry<bool> spiritCallerCompanionsPassable;
         private Harmony harmony;
@@ -126,7 +126,7 @@ namespace CyvaVia
                 "Log Outgoing Attack Damage",
                 true,
                 "Logs each hit dealt by the summoned Spirit Bear after Nature Magic scaling, including its damage-type breakdown. This setting controls logging only.");
-            cyvaViapiritsPassable = Config.Bind<bool>(
+            cyvaViaSpiritsPassable = Config.Bind<bool>(
                 "Collision",
                 "Jords Companion Spirits passable",
                 true,
@@ -2490,7 +2490,7 @@ namespace CyvaVia
 		/// false.
 		/// </summary>
 		internal static bool IsJordsCompanionPlayerPassable =>
-			cyvaViapiritsPassable == null || cyvaViapiritsPassable.Value;
+			cyvaViaSpiritsPassable == null || cyvaViaSpiritsPassable.Value;
 
 		internal static bool IsVanillaSkelletPlayerPassable =>
 			vanillaSkelletsPassable != null && vanillaSkelletsPassable.Value;

@@ -33,7 +33,7 @@ namespace CyvaVia.Tests
 
                 Setting("vanillaSkelletsPassable").Value = true;
                 Setting("spiritCallerCompanionsPassable").Value = true;
-                Setting("cyvaViapiritsPassable").Value = false;
+                Setting("cyvaViaSpiritsPassable").Value = false;
                 EngineLoop.Step(0.1f);
                 Assert.False(PassesThrough(boar, host.Player));
                 Assert.True(PassesThrough(skeleton, host.Player));

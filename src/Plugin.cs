@@ -2864,7 +2864,7 @@ namespace CyvaVia
 		/// caster's Nature Magic level. Ordinary Spirit Callers remain unchanged.
 		/// </summary>
 		[HarmonyPatch(typeof(Attack), nameof(Attack.Start), new Type[] { typeof(Humanoid), typeof(UnityEngine.Rigidbody), typeof(ZSyncAnimation), typeof(CharacterAnimEvent), typeof(VisEquipment), typeof(ItemDrop.ItemData), typeof(Attack), typeof(float), typeof(float) })]
-        private static class BoarNatureMagicCostPatch
+        private static class CompanionNatureMagicCostPatch
         {
             private static void Prefix(Attack __instance, Humanoid character, ItemDrop.ItemData weapon)
             {
@@ -2906,7 +2906,7 @@ namespace CyvaVia
         }
 
 		[HarmonyPatch(typeof(SpawnAbility), nameof(SpawnAbility.Setup), new Type[] { typeof(Character), typeof(Vector3), typeof(float), typeof(HitData), typeof(ItemDrop.ItemData), typeof(ItemDrop.ItemData) })]
-		private static class BoarSpawnSetupPatch
+		private static class CompanionSpawnSetupPatch
 		{
 			// Runs before Setup for every SpawnAbility. It changes only spawns made with one of
 			// the three companion staffs, identified by the item's shared name.
@@ -2933,22 +2933,22 @@ namespace CyvaVia
 		}
 
         [HarmonyPatch(typeof(Tameable), "UnsummonMaxInstances", new Type[] { typeof(int) })]
-		private static class BoarSummonCapacityPatch
+		private static class CompanionSummonCapacityPatch
 		{
 			private static void Prefix(Tameable __instance, ref int maxInstances)
 			{
 				// Only the Boar and Wolf clones are capped here. The Great Bear and all vanilla
 				// summons keep the original limit.
-				if (__instance == null || !IsAnySpirit(__instance.gameObject))
+				if (__instance == null || !IsBoarOrWolfSpirit(__instance.gameObject))
 					return;
 
 				// The incoming limit is clamped to 1–4: 0 becomes 1, 3 stays 3, and 6 becomes 4.
-				maxInstances = GetBoarCapacityForQuality(maxInstances);
+				maxInstances = GetCompanionCapacityForQuality(maxInstances);
 			}
 		}
 
 		[HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack), new Type[] { typeof(Character), typeof(bool) })]
-		private static class BoarSecondaryAttackPatch
+		private static class CompanionSecondaryAttackPatch
 		{
 			private static bool Prefix(Humanoid __instance, bool secondaryAttack, ref bool __result)
 			{
@@ -2982,7 +2982,7 @@ namespace CyvaVia
 		}
 
 		[HarmonyPatch(typeof(Character), nameof(Character.Damage), new Type[] { typeof(HitData) })]
-		private static class GreatBearOutgoingDamageDiagnosticPatch
+		private static class GreatBearOutgoingDamagePatch
 		{
 			private static void Prefix(Character __instance, HitData hit)
 			{
@@ -3165,7 +3165,7 @@ namespace CyvaVia
                 StringComparison.Ordinal);
         }
 
-        private static bool IsAnySpirit(GameObject creature)
+        private static bool IsBoarOrWolfSpirit(GameObject creature)
         {
             return IsBoarSpirit(creature) || IsWolfSpirit(creature);
         }
@@ -3185,7 +3185,7 @@ namespace CyvaVia
 		/// <summary>
 		/// Maps staff quality to the owned companion cap, clamped to one through four.
 		/// </summary>
-		private static int GetBoarCapacityForQuality(int quality)
+		private static int GetCompanionCapacityForQuality(int quality)
 		{
 			// Example: 2 gives 2, anything below 1 gives 1, and anything above 4 gives 4.
 			return System.Math.Max(1, System.Math.Min(quality, 4));

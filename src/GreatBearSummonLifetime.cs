@@ -48,7 +48,7 @@ namespace CyvaVia
             // Cleared first, so the unsummon is sent once even if the bear lingers a frame.
             view.GetZDO().Set(LifetimeUntilKey, 0L);
             Plugin.Log.LogInfo("Spirit of the Great Bear's time is up; unsummoning it.");
-            view.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon", new object[0]);
+            view.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon");
         }
     }
 }

@@ -2742,8 +2742,7 @@ namespace CyvaVia
 					// restoration resume for this companion right away.
 					zdo.SetOwner(ZDOMan.GetSessionID());
 					zdo.Set(TravelUntilKey, 0L);
-					Vector3 safeDestination = destination;
-					zdo.SetPosition(safeDestination);
+					zdo.SetPosition(destination);
 					zdo.SetRotation(player.transform.rotation);
 
 					GameObject instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;
@@ -2754,14 +2753,14 @@ namespace CyvaVia
 						ZNetView view = instance.GetComponent<ZNetView>();
 						if (view != null && view.IsValid())
 							view.ClaimOwnership();
-						instance.transform.position = safeDestination;
+						instance.transform.position = destination;
 						instance.transform.rotation = player.transform.rotation;
 						Rigidbody body = instance.GetComponent<Rigidbody>();
 						if (body != null)
 						{
 							body.linearVelocity = Vector3.zero;
 							body.angularVelocity = Vector3.zero;
-							body.position = safeDestination;
+							body.position = destination;
 							body.rotation = player.transform.rotation;
 						}
 					}
@@ -2863,7 +2862,7 @@ namespace CyvaVia
 		/// Sets the health and stamina cost of companion staff casts from the
 		/// caster's Nature Magic level. Ordinary Spirit Callers remain unchanged.
 		/// </summary>
-		[HarmonyPatch(typeof(Attack), nameof(Attack.Start), new Type[] { typeof(Humanoid), typeof(UnityEngine.Rigidbody), typeof(ZSyncAnimation), typeof(CharacterAnimEvent), typeof(VisEquipment), typeof(ItemDrop.ItemData), typeof(Attack), typeof(float), typeof(float) })]
+		[HarmonyPatch(typeof(Attack), nameof(Attack.Start), new Type[] { typeof(Humanoid), typeof(Rigidbody), typeof(ZSyncAnimation), typeof(CharacterAnimEvent), typeof(VisEquipment), typeof(ItemDrop.ItemData), typeof(Attack), typeof(float), typeof(float) })]
         private static class CompanionNatureMagicCostPatch
         {
             private static void Prefix(Attack __instance, Humanoid character, ItemDrop.ItemData weapon)
@@ -3033,7 +3032,7 @@ namespace CyvaVia
 					// logged numbers are after Nature Magic scaling.
 					if (bearDamageDiagnostics == null || !bearDamageDiagnostics.Value)
 						return;
-					var components = new System.Collections.Generic.List<string>();
+					var components = new List<string>();
 					if (damageValue != null)
 					{
 						foreach (FieldInfo field in damageValue.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
@@ -3063,9 +3062,9 @@ namespace CyvaVia
 							attackName = "animation='" + animation + "', type='" + attackType + "'";
 						}
 					}
-					Log?.LogInfo("[Great Bear Damage] attacker=" + attackerName + ", attack=" + attackName + ", target=" + __instance.gameObject.name + ", damage=" + string.Join(", ", components.ToArray()) + ", NatureMagicMultiplier=" + natureMagicMultiplier.ToString("0.###") + ", total=" + hit.GetTotalDamage().ToString("0.##"));
+					Log?.LogInfo("[Great Bear Damage] attacker=" + attackerName + ", attack=" + attackName + ", target=" + __instance.gameObject.name + ", damage=" + string.Join(", ", components) + ", NatureMagicMultiplier=" + natureMagicMultiplier.ToString("0.###") + ", total=" + hit.GetTotalDamage().ToString("0.##"));
 				}
-				catch (System.Exception exception)
+				catch (Exception exception)
 				{
 					Log?.LogWarning("[Great Bear Damage] Could not inspect outgoing hit: " + exception.Message);
 				}
@@ -3188,7 +3187,7 @@ namespace CyvaVia
 		private static int GetCompanionCapacityForQuality(int quality)
 		{
 			// Example: 2 gives 2, anything below 1 gives 1, and anything above 4 gives 4.
-			return System.Math.Max(1, System.Math.Min(quality, 4));
+			return Math.Max(1, Math.Min(quality, 4));
 		}
 
 		/// <summary>
@@ -3205,10 +3204,9 @@ namespace CyvaVia
 
             // Only characters loaded on this peer are seen. Companions in unloaded areas are not
             // dismissed.
-            System.Collections.Generic.List<Character> allCharacters = Character.GetAllCharacters();
             int dismissed = 0;
 
-            foreach (Character character in allCharacters)
+            foreach (Character character in Character.GetAllCharacters())
             {
                 if (character == null)
                     continue;
@@ -3231,7 +3229,7 @@ namespace CyvaVia
 
                 // Sent to everybody so whichever peer owns the companion handles it. It counts as
                 // dismissed as soon as it is sent.
-                view.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon", new object[0]);
+                view.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon");
                 dismissed++;
             }
 
@@ -3251,7 +3249,7 @@ namespace CyvaVia
                 if (view == null || !view.IsValid()) continue;
                 ZDO zdo = view.GetZDO();
                 if (zdo == null || !string.Equals(zdo.GetString(ZDOVars.s_follow, ""), localPlayerName, StringComparison.Ordinal)) continue;
-                view.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon", new object[0]);
+                view.InvokeRPC(ZNetView.Everybody, "RPC_UnSummon");
                 dismissed++;
             }
             return dismissed;

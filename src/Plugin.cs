@@ -150,7 +150,7 @@ namespace CyvaVia
             PrefabManager.OnVanillaPrefabsAvailable += RegisterSpiritOfTheBoar;
             PrefabManager.OnVanillaPrefabsAvailable += RegisterSpiritOfTheWolf;
             PrefabManager.OnVanillaPrefabsAvailable += RegisterSpiritOfTheGreatBear;
-            Log.LogInfo("Velsatix's Companions 0.6.2 loaded.");
+            Log.LogInfo($"{PluginName} {PluginVersion} loaded.");
         }
 
 		private void OnDestroy()
@@ -2571,7 +2571,7 @@ namespace CyvaVia
 			/// <summary>
 			/// The same 50 m as the recovery distance. Summons farther away are left behind.
 			/// </summary>
-			private const float GatherRadius = 50f;
+			private const float GatherRadius = CompanionRecoveryDistance;
 			private const float TravelTimeoutSeconds = 60f;
 			private static Journey journey;
 
@@ -3084,7 +3084,7 @@ namespace CyvaVia
 				ItemDrop.ItemData currentWeapon = user.GetCurrentWeapon();
 				// Quality comes from whatever the commanding user holds at that moment. Anything
 				// other than a Bear staff gives 1, and real qualities are clamped to 1–4.
-				int bearQuality = currentWeapon != null && currentWeapon.m_shared != null && string.Equals(currentWeapon.m_shared.m_name, "$item_jc_spiritbear", StringComparison.Ordinal)
+				int bearQuality = IsBearStaff(currentWeapon)
 					? Mathf.Clamp(currentWeapon.m_quality, 1, 4)
 					: 1;
 				GreatBearSummonLifetime lifetime = __instance.GetComponent<GreatBearSummonLifetime>();

@@ -89,7 +89,7 @@ namespace CyvaVia
 
         #endregion
 
-        #region Immutable Inventory References
+        #region Nature Magic Skill
         public static Skills.SkillType NatureMagicSkillType { get; private set; }
         #endregion
 
@@ -2914,12 +2914,12 @@ namespace CyvaVia
 				if (__instance == null || !IsAnyCompanionStaff(item))
 					return;
 
-                    // Each cast spawns exactly one spirit.
-                    __instance.m_minToSpawn = 1;
-                    __instance.m_maxToSpawn = 1;
-                // These values replace whatever the cloned projectile's SpawnAbility carried. The
-                // single level-up entry sets level 1 and does not depend on any skill.
-                __instance.m_maxSpawned = 0;
+				// Each cast spawns exactly one spirit.
+				__instance.m_minToSpawn = 1;
+				__instance.m_maxToSpawn = 1;
+				// These values replace whatever the cloned projectile's SpawnAbility carried. The
+				// single level-up entry sets level 1 and does not depend on any skill.
+				__instance.m_maxSpawned = 0;
 				// Nature Magic stats and the Great Bear lifetime are applied only in the
 				// Tameable.Command postfix. A companion that is never commanded keeps its prefab
 				// stats.
@@ -2967,10 +2967,10 @@ namespace CyvaVia
 					? DismissOwnedGreatBear(player)
 					: DismissOwnedCompanions(player, wolves);
 				string spiritName = greatBear ? "Spirit of the Great Bear" : (wolves ? "Spirit of the Wolf" : "Spirit of the Boar");
-					if (dismissed > 0)
-						player.Message(MessageHud.MessageType.Center, "Dismissed " + dismissed + (dismissed == 1 ? " " + spiritName + "." : " " + spiritName + " companions."));
-					else
-						player.Message(MessageHud.MessageType.Center, "You have no " + spiritName + " companions to dismiss.");
+				if (dismissed > 0)
+					player.Message(MessageHud.MessageType.Center, "Dismissed " + dismissed + (dismissed == 1 ? " " + spiritName + "." : " " + spiritName + " companions."));
+				else
+					player.Message(MessageHud.MessageType.Center, "You have no " + spiritName + " companions to dismiss.");
 
 				// Returning false skips the original StartAttack, so a secondary attack with a
 				// companion staff never swings. Setting __result to true reports the attack as
@@ -3211,7 +3211,7 @@ namespace CyvaVia
                 if (character == null)
                     continue;
                 // The Wolf staff matches only Wolf clones, and the Boar staff only Boar clones.
-                if ((wolves ? !IsWolfSpirit(character.gameObject) : !IsBoarSpirit(character.gameObject)))
+                if (wolves ? !IsWolfSpirit(character.gameObject) : !IsBoarSpirit(character.gameObject))
                     continue;
 
                 Tameable tameable = character.GetComponent<Tameable>();
